@@ -21,18 +21,18 @@ public sealed class Mono : IDisposable
 
     public string Write(string relative, string text)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path(relative))!);
-        File.WriteAllText(Path(relative), text);
-        return Path(relative);
+        string file = Path(relative);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, text);
+        return file;
     }
 
-    /// <summary>Creates the HKLM key, given as a lower-cased path, with a string value when one is named.</summary>
-    public string Key(string key, string? name = null, string? value = null)
+    /// <summary>Creates the HKLM key, given as a lower-cased path, with one string value.</summary>
+    public string Key(string key, string name, string value)
     {
         string folder = Folder($"registry/LocalMachine/{key}");
-        if (name != null)
-            File.WriteAllText($"{folder}/values.xml",
-                $"<values><value name=\"{name}\" type=\"string\">{value}</value></values>");
+        File.WriteAllText($"{folder}/values.xml",
+            $"<values><value name=\"{name}\" type=\"string\">{value}</value></values>");
         return folder;
     }
 
