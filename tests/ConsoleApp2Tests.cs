@@ -59,26 +59,33 @@ public class ConsoleApp2Tests
         using var mono = Sync();
         string install = mono.Folder("install");
         mono.Key("software/mirroid/setupinfo", "InstallPath", install);
-        mono.Write("install/config/records", """
+        mono.Write("install/config/records", $$$"""
             {"gone": {"name": "Gone", "time": "5", "type": "2"},
-             "kept": {"name": "Kept", "time": "5", "type": "2"}}
+             "kept": {"name": "Kept", "time": "5", "type": "2"},
+             "unindexed": {"name": "Unindexed", "time": "5", "type": "2"},
+             "custom": {"name": "{{{Custom}}}", "time": "5", "type": "2"}}
             """);
-        mono.Write("install/config/gone.json", "gone from install");
-        mono.Write("install/config/kept.json", "kept from install");
+        foreach (string key in new[] { "gone", "kept", "unindexed", "custom" })
+            mono.Write($"install/config/{key}.json", $"{key} from install");
         mono.Write("data/Mirroid/keyMapConfigs/others/records", """
             {"gone": {"name": "Gone", "time": "7", "type": "2"},
              "kept": {"name": "Kept", "time": "7", "type": "2"}}
             """);
-        mono.Write("data/Mirroid/keyMapConfigs/others/kept.json", "edited by the user");
+        // Copies already in the target folder: one indexed, two not (as after the index was lost).
+        foreach (string key in new[] { "kept", "unindexed", "custom" })
+            mono.Write($"data/Mirroid/keyMapConfigs/others/{key}.json", "edited by the user");
 
         var (status, _) = mono.Run("001_ConsoleApp2", "ConsoleApp2.exe", install);
 
         Assert.Equal(0, status);
         Assert.Equal("gone from install", File.ReadAllText(Others(mono) + "/gone.json"));
-        Assert.Equal("edited by the user", File.ReadAllText(Others(mono) + "/kept.json"));
+        foreach (string key in new[] { "kept", "unindexed", "custom" })
+            Assert.Equal("edited by the user", File.ReadAllText(Others(mono) + $"/{key}.json"));
         var index = Index(mono);
         Record(index, "gone", "Gone", "0", "1");
         Record(index, "kept", "Kept", "7", "2");
+        Record(index, "unindexed", "Unindexed", "0", "1");
+        Record(index, "custom", Custom, "0", "1");
     }
 
     [Theory]

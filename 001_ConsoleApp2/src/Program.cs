@@ -81,9 +81,10 @@ namespace ConsoleApp2
                 {
                     if (File.Exists(app_path + "\\config\\" +fileName + ".json"))//物理文件存在添加（防止已经存在里面的文件不存在的情况）
                     {
-                        // File.Copy does not overwrite, so a file already in the target folder but
-                        // absent from the index throws here.
-                        File.Copy(app_path + "\\config\\"+fileName + ".json", filePath + fileName + ".json");
+                        // A file already in the target folder but absent from the index is kept as it
+                        // is and only indexed. Existing files are never overwritten.
+                        if (!File.Exists(filePath + fileName + ".json"))
+                            File.Copy(app_path + "\\config\\"+fileName + ".json", filePath + fileName + ".json");
                         addRecordConfig(localObject, fileName, displayName);
                     }
                 }else                                                          //如果存在就覆盖
@@ -114,7 +115,8 @@ namespace ConsoleApp2
                 if ("自定义配置".Equals(displayName) && !isCustomeConfig(jsonData, displayName) && File.Exists(appPath + "\\config\\" + fileName + ".json"))
                 {
                     Console.WriteLine("================add  keyName =================" + fileName+ " displayName:"+ displayName);
-                    File.Copy(appPath + "\\config\\" + fileName + ".json", filePath + fileName + ".json");
+                    if (!File.Exists(filePath + fileName + ".json"))
+                        File.Copy(appPath + "\\config\\" + fileName + ".json", filePath + fileName + ".json");
                     addRecordConfig(jsonData, fileName, displayName);
                 }
             }
@@ -123,13 +125,13 @@ namespace ConsoleApp2
         private static string getAppPath(string keyName,string subKeyName)
         {
             String app_data_folder = "";
-            RegistryKey currentUserRegistry = Registry.LocalMachine.OpenSubKey(keyName, true);
+            RegistryKey currentUserRegistry = Registry.LocalMachine.OpenSubKey(keyName, false);
             if (currentUserRegistry != null)
             {
-                RegistryKey registryKeyMirroid = currentUserRegistry.OpenSubKey(subKeyName, true);
+                RegistryKey registryKeyMirroid = currentUserRegistry.OpenSubKey(subKeyName, false);
                 if (registryKeyMirroid != null)
                 {
-                    RegistryKey registryKey = registryKeyMirroid.OpenSubKey("SetupInfo", true);
+                    RegistryKey registryKey = registryKeyMirroid.OpenSubKey("SetupInfo", false);
                     if (registryKey != null)
                     {
                         app_data_folder = registryKey.GetValue("InstallPath") != null ? registryKey.GetValue("InstallPath").ToString() : string.Empty;
