@@ -40,7 +40,7 @@ public class ConsoleApp2Tests
         foreach (string key in new[] { "plain", "custom1", "custom2" })
             mono.Write($"install/config/{key}.json", key);
 
-        var (status, _) = mono.Run("001_ConsoleApp2", "ConsoleApp2.exe", install);
+        var (status, _) = mono.Run("ConsoleApp2", "ConsoleApp2.exe", install);
 
         Assert.Equal(0, status);
         Assert.Equal(new[] { "custom1.json", "plain.json", "records" },
@@ -75,7 +75,7 @@ public class ConsoleApp2Tests
         foreach (string key in new[] { "kept", "unindexed", "custom" })
             mono.Write($"data/Mirroid/keyMapConfigs/others/{key}.json", "edited by the user");
 
-        var (status, _) = mono.Run("001_ConsoleApp2", "ConsoleApp2.exe", install);
+        var (status, _) = mono.Run("ConsoleApp2", "ConsoleApp2.exe", install);
 
         Assert.Equal(0, status);
         Assert.Equal("gone from install", File.ReadAllText(Others(mono) + "/gone.json"));
@@ -104,7 +104,7 @@ public class ConsoleApp2Tests
         if (missing == "empty records file")
             mono.Write("install/config/records", "");
 
-        var (status, _) = mono.Run("001_ConsoleApp2", "ConsoleApp2.exe", install);
+        var (status, _) = mono.Run("ConsoleApp2", "ConsoleApp2.exe", install);
 
         Assert.Equal(255, status);
         Assert.False(Directory.Exists(Others(mono)));

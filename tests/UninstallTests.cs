@@ -49,7 +49,7 @@ public class UninstallTests
         File.Copy("/bin/sleep", mono.Path("Zaltemex.exe"));
         using var app = Process.Start(mono.Path("Zaltemex.exe"), "60");
 
-        var (status, output) = mono.Run("002_uninstall", "ZaltemexUninstall.exe", install);
+        var (status, output) = mono.Run("uninstall", "ZaltemexUninstall.exe", install);
 
         Assert.Equal(0, status);
         Assert.True(app.WaitForExit(5000));
@@ -71,7 +71,7 @@ public class UninstallTests
         string folder = mono.Folder("install");
         mono.Write("install/app.dll", "app");
 
-        var (status, output) = mono.Run("002_uninstall", "ZaltemexUninstall.exe", folder);
+        var (status, output) = mono.Run("uninstall", "ZaltemexUninstall.exe", folder);
 
         Assert.Equal(0, status);
         Assert.Equal(new[] { "app.dll" }, Entries(folder));
