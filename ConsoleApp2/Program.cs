@@ -36,7 +36,7 @@ namespace ConsoleApp2
                 app_path=app_path.Replace("\\\\", "\\");
             }
             DirectoryInfo folder = new DirectoryInfo(app_path+"\\config");
-            while(!folder.Exists)
+            if (!folder.Exists)
             {
                 return -1;
             }
@@ -45,17 +45,17 @@ namespace ConsoleApp2
             {
                 return -1;
             }
-            string recordString = File.ReadAllText(recordsfile, new UTF8Encoding(false));//fileData
+            string recordString = File.ReadAllText(recordsfile, new UTF8Encoding(false));
             if (recordString == null || "".Equals(recordString))
             {
                 return -1;
             }
             JObject sourceObject = JObject.Parse(recordString);
-            string filePath = path + "\\Mirroid\\keyMapConfigs\\others" + "\\";
+            string filePath = path + "\\Mirroid\\keyMapConfigs\\others\\";
 
             if (!Directory.Exists(filePath))
                 Directory.CreateDirectory(filePath);
-            string localFiles = path + "\\Mirroid\\keyMapConfigs\\others" + "\\" + "records";
+            string localFiles = filePath + "records";
             if (!File.Exists(localFiles))
             {
                 // File.Create returns an open stream. It is disposed at once so that WriteAllText
