@@ -55,18 +55,18 @@ namespace ConsoleApp2
 
             if (!Directory.Exists(filePath))
                 Directory.CreateDirectory(filePath);
-            string localFiles = filePath + "records";
-            if (!File.Exists(localFiles))
+            string localRecordsFile = filePath + "records";
+            if (!File.Exists(localRecordsFile))
             {
                 // File.Create returns an open stream. It is disposed at once so that WriteAllText
                 // can open the same file.
-                File.Create(localFiles).Dispose();
+                File.Create(localRecordsFile).Dispose();
                 JObject json = new JObject();
                 // Seeds the index with an empty JSON object so the Parse below succeeds on a first
                 // run.
-                File.WriteAllText(localFiles, JsonConvert.SerializeObject(json), new UTF8Encoding(false));
+                File.WriteAllText(localRecordsFile, JsonConvert.SerializeObject(json), new UTF8Encoding(false));
             }
-            JObject localObject = JObject.Parse(File.ReadAllText(localFiles, new UTF8Encoding(false)));
+            JObject localObject = JObject.Parse(File.ReadAllText(localRecordsFile, new UTF8Encoding(false)));
             foreach (var item in sourceObject)//遍历json对象
             {
                 string fileName = item.Key;
@@ -99,14 +99,14 @@ namespace ConsoleApp2
                 }
             }
             // Must be saved before checkCustomeConfig, which reads the index back from disk.
-            File.WriteAllText(localFiles, JsonConvert.SerializeObject(localObject), new UTF8Encoding(false));
-            checkCustomeConfig(localFiles,sourceObject,app_path,filePath);
+            File.WriteAllText(localRecordsFile, JsonConvert.SerializeObject(localObject), new UTF8Encoding(false));
+            checkCustomeConfig(localRecordsFile,sourceObject,app_path,filePath);
             return 0;
         }
-        private static void checkCustomeConfig(String recordsfile,JObject localObject,string appPath,string filePath)
+        private static void checkCustomeConfig(String recordsfile,JObject sourceObject,string appPath,string filePath)
         {
             JObject jsonData = JObject.Parse(File.ReadAllText(recordsfile, new UTF8Encoding(false)));
-            foreach (var item in localObject)
+            foreach (var item in sourceObject)
             {
                 string fileName = item.Key;
                 string displayName = item.Value["name"].ToString();
@@ -124,21 +124,21 @@ namespace ConsoleApp2
         }
         private static string getAppPath(string keyName,string subKeyName)
         {
-            String app_data_folder = "";
-            RegistryKey currentUserRegistry = Registry.LocalMachine.OpenSubKey(keyName, false);
-            if (currentUserRegistry != null)
+            String installPath = "";
+            RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(keyName, false);
+            if (softwareKey != null)
             {
-                RegistryKey registryKeyMirroid = currentUserRegistry.OpenSubKey(subKeyName, false);
+                RegistryKey registryKeyMirroid = softwareKey.OpenSubKey(subKeyName, false);
                 if (registryKeyMirroid != null)
                 {
                     RegistryKey registryKey = registryKeyMirroid.OpenSubKey("SetupInfo", false);
                     if (registryKey != null)
                     {
-                        app_data_folder = registryKey.GetValue("InstallPath") != null ? registryKey.GetValue("InstallPath").ToString() : string.Empty;
+                        installPath = registryKey.GetValue("InstallPath") != null ? registryKey.GetValue("InstallPath").ToString() : string.Empty;
                     }
                 }
             }
-            return app_data_folder;
+            return installPath;
         }
         /// <summary>
         /// 添加
@@ -190,12 +190,12 @@ namespace ConsoleApp2
             }
             return false;
         }
-        public static bool isCustomeConfig(JObject jObject,string fileName)
+        public static bool isCustomeConfig(JObject jObject,string name)
         {
             foreach (var item in jObject)
             {
                 string displayName = item.Value["name"].ToString();
-                if (fileName != null && fileName.Equals(displayName))
+                if (name != null && name.Equals(displayName))
                 {
                     return true;
                 }
