@@ -195,9 +195,6 @@ namespace uninstall
             {
                 Directory.Delete(startDir, true);
             }
-
-            String quickLinkDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch\\User Pinned\\TaskBar";
-
         }
 
         private static void deleteTask()
