@@ -244,23 +244,23 @@ namespace uninstall
         /// </summary>
         private static string getAppPath(string keyName, string subKeyName)
         {
-            string fileName = "";
+            string installPath = "";
             //检索指定的子项
-            RegistryKey indexKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName, true);
-            if (indexKey != null)
+            RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName, true);
+            if (softwareKey != null)
             {
-                RegistryKey subKey = indexKey.OpenSubKey(subKeyName, true);
+                RegistryKey subKey = softwareKey.OpenSubKey(subKeyName, true);
                 if (subKey != null)
                 {
                     RegistryKey setUpKey = subKey.OpenSubKey("SetupInfo", true);
                     if (setUpKey != null)
                     {
-                        fileName = setUpKey.GetValue("InstallPath") != null ? setUpKey.GetValue("InstallPath").ToString() : String.Empty;
+                        installPath = setUpKey.GetValue("InstallPath") != null ? setUpKey.GetValue("InstallPath").ToString() : String.Empty;
                     }
                 }
             }
 
-            return fileName;
+            return installPath;
         }
 
         /// <summary>
